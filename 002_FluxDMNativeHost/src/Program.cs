@@ -31,7 +31,7 @@ internal static class Program
     static async Task<int> Main(string[] args)
     {
         var origin = args.FirstOrDefault(a => a.StartsWith("chrome-extension://", StringComparison.OrdinalIgnoreCase));
-        const string AllowedOrigin = "chrome-extension://EXTENSION_ID_PLACEHOLDER/";
+        const string AllowedOrigin = "chrome-extension://" + AppInfo.ExtensionId + "/";
         // Trimming and re-adding one slash lets the origin match with or without trailing slashes.
         if (origin is null || !string.Equals(origin.TrimEnd('/') + "/", AllowedOrigin, StringComparison.OrdinalIgnoreCase))
             return 2; // refuse third parties

@@ -16,7 +16,7 @@ public static class NativeHostRegistrar
     /// </summary>
     private const string HostName = "com.pribetix.dortano";
     private const string LegacyHostName = "com.fluxdm.host";
-    private const string ExtensionOrigin = "chrome-extension://YOUR_EXTENSION_ID/";
+    private const string ExtensionOrigin = "chrome-extension://" + AppInfo.ExtensionId + "/";
 
     public static string ManifestPath => Path.Combine(AppPaths.DataDir, "native-host",
         HostName + ".json");

@@ -72,7 +72,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public string ExtensionFolder => AppPaths.ExtensionDir;
     /// <summary>Chrome Web Store id of the companion extension.</summary>
-    public string ExtensionId => "YOUR_CHROME_EXTENSION_ID";
+    public string ExtensionId => AppInfo.ExtensionId;
 
     public string AppVersion => AppInfo.Version;
     public string DataFolder => AppPaths.DataDir;
