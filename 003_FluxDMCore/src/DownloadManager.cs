@@ -3,6 +3,7 @@ using Microsoft.Win32.SafeHandles;
 using FluxDM.Core.Engine;
 using FluxDM.Core.Models;
 using FluxDM.Core.Util;
+using FluxDM.Core.Video;
 
 namespace FluxDM.Core;
 
@@ -91,6 +92,7 @@ public sealed class DownloadManager
             Status = waits ? DownloadStatus.Paused : DownloadStatus.Queued,
             ScheduledAt = request.StartNow ? null : request.ScheduledAt,
             TotalBytes = request.KnownSize ?? -1,
+            TotalIsEstimate = request.Video is not null,
             Referrer = request.Referrer,
             UserAgent = request.UserAgent,
             ProtectedCookies = SecretProtector.Protect(request.Video is null ? request.Cookies : request.NetscapeCookies),
@@ -338,8 +340,12 @@ public sealed class DownloadManager
         try
         {
             Directory.CreateDirectory(item.Directory);
-            // Videos and the conversion of finished files join the engine here.
-            await DownloadFileAsync(item, ct);
+            if (item.Kind == DownloadKind.Video) MoveIntoPlace(item, await YtDlp.DownloadAsync(item, ct));
+            else
+            {
+                await DownloadFileAsync(item, ct);
+                if (item.ConvertTo == "mp4") await ConvertAsync(item, ct);
+            }
             lock (_gate)
             {
                 if (ct.IsCancellationRequested) return;
@@ -445,6 +451,7 @@ public sealed class DownloadManager
     private static void Discard(DownloadItem item)
     {
         TryDelete(PartPath(item));
+        if (item.Kind == DownloadKind.Video) YtDlp.DeletePartials(item);
         lock (item.Segments) item.Segments.Clear();
         item.DownloadedBytes = 0;
     }
@@ -481,6 +488,9 @@ public sealed class DownloadManager
     /// </summary>
     private async Task DownloadFileAsync(DownloadItem item, CancellationToken ct)
     {
+        // Stopped while converting: the file itself is already in place.
+        if (item.TotalBytes > 0 && item.DownloadedBytes == item.TotalBytes && File.Exists(item.FullPath) && !File.Exists(PartPath(item)))
+            return;
         for (var restarts = 0; ; restarts++)
         {
             try
@@ -549,12 +559,46 @@ public sealed class DownloadManager
         if (item.TotalBytes <= 0) item.TotalBytes = item.DownloadedBytes;
         else if (item.DownloadedBytes != item.TotalBytes)
             throw new DownloadException("Internal error: downloaded size does not match the file size.");
+        MoveIntoPlace(item, PartPath(item));
+    }
+
+    /// <summary>Never over an existing file: a file that appeared meanwhile gives this one another name.</summary>
+    private void MoveIntoPlace(DownloadItem item, string finished)
+    {
         lock (_gate)
         {
-            // Never over an existing file: a file that appeared meanwhile gives this one another name.
             if (File.Exists(item.FullPath)) item.FileName = UniqueName(item, item.FileName);
-            File.Move(PartPath(item), item.FullPath);
+            File.Move(finished, item.FullPath);
         }
+    }
+
+    /// <summary>
+    /// ConvertTo "mp4": ffmpeg makes the .mp4 while the item shows Processing, and the source goes.
+    /// A conversion that fails keeps the downloaded file as it is, with a note.
+    /// </summary>
+    private async Task ConvertAsync(DownloadItem item, CancellationToken ct)
+    {
+        string target;
+        lock (_gate)
+        {
+            Set(item, DownloadStatus.Processing, "Analyzing streams");
+            target = Path.Combine(item.Directory, UniqueName(item, Path.ChangeExtension(item.FileName, ".mp4")));
+        }
+        item.StageProgress = -1;
+        try
+        {
+            await Ffmpeg.ConvertToMp4Async(item.FullPath, target, Settings.UseHardwareAcceleration,
+                stage => item.Stage = stage, p => item.StageProgress = p, ct);
+        }
+        catch (DownloadException ex) when (!ct.IsCancellationRequested)
+        {
+            item.Note = "Kept the original format: " + ex.Message;
+            return;
+        }
+        TryDelete(item.FullPath);
+        item.FileName = Path.GetFileName(target);
+        item.Category = FileNameHelper.CategoryFor(item.FileName);
+        item.DownloadedBytes = item.TotalBytes = new FileInfo(target).Length;
     }
 
     /// <summary>Equal parts for the connections a resumable file of known size can use; else one stream.</summary>
