@@ -17,4 +17,7 @@ public static class AppInfo
     /// manifest and the settings page read it from. The store id is not known yet.
     /// </summary>
     public const string ExtensionId = "EXTENSION_ID_PLACEHOLDER";
+
+    /// <summary>Where the app reads what the newest version is.</summary>
+    public const string UpdateManifestUrl = "https://pribetix.com/dortano/update.json";
 }
