@@ -19,8 +19,6 @@ using Microsoft.Win32;
 
 namespace FluxDM.App.ViewModels;
 
-public enum AddMode { Probing, File, Video, Error = 4 }
-
 public sealed partial class AddDownloadViewModel : ObservableObject
 {
     private static readonly HashSet<string> VideoExtensions = new(StringComparer.OrdinalIgnoreCase)
