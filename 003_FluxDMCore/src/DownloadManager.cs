@@ -54,7 +54,7 @@ public sealed class DownloadManager
         _limiter = new SpeedLimiter(() => Settings.GlobalSpeedLimit);
 
         _items = JsonStore.Load<List<DownloadItem>>(_listFile) ?? new();
-        foreach (var item in _items.Where(i => i.IsActive || i.Status == DownloadStatus.Connecting))
+        foreach (var item in _items.Where(i => i.IsActive))
             // Interrupted by the last exit: queued again, or kept paused with its bytes.
             item.Status = settings.AutoResumeOnStartup ? DownloadStatus.Queued : DownloadStatus.Paused;
         _timer = new Timer(_ => Tick(), null, 1000, 1000);
