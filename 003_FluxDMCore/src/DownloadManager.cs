@@ -76,8 +76,8 @@ public sealed class DownloadManager
     {
         if (!UrlValidator.IsHttpUrl(request.Url))
             throw new DownloadException("Only http:// and https:// links can be downloaded.");
-        var name = FileNameHelper.Sanitize(string.IsNullOrWhiteSpace(request.FileName)
-            ? HttpProber.NameFromUrl(request.Url) : request.FileName);
+        var name = string.IsNullOrWhiteSpace(request.FileName)
+            ? HttpProber.NameFromUrl(request.Url) : FileNameHelper.Sanitize(request.FileName);
         var category = request.Video is { } v ? (v.AudioOnly ? "Music" : "Video") : FileNameHelper.CategoryFor(name);
         var directory = string.IsNullOrWhiteSpace(request.Directory) ? Settings.DownloadDirectory : request.Directory;
         if (Settings.SortIntoCategoryFolders) directory = Path.Combine(directory, category);
