@@ -16,7 +16,8 @@ public sealed partial class MainViewModel : ObservableObject
     private const int SessionLength = 3600;   // one hour of one-second samples
     private readonly DownloadManager _manager;
     private readonly Dictionary<Guid, DownloadItemViewModel> _rows = new();
-    private readonly List<double> _session = new();
+    /// <summary>Full length from the start, zeros first, so a short session sits at the right of the hour.</summary>
+    private readonly List<double> _session = new(new double[SessionLength]);
 
     public ObservableCollection<DownloadItemViewModel> All { get; } = new();
     /// <summary>The rows of the current section, newest first.</summary>
