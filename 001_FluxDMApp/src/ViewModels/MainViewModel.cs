@@ -44,6 +44,8 @@ public sealed partial class MainViewModel : ObservableObject
         Rows.SortDescriptions.Add(new SortDescription(nameof(DownloadItemViewModel.SortDate), ListSortDirection.Descending));
         Rows.IsLiveFiltering = true;
         Rows.LiveFilteringProperties.Add(nameof(DownloadItemViewModel.Kind));
+        Rows.IsLiveSorting = true;
+        Rows.LiveSortingProperties.Add(nameof(DownloadItemViewModel.SortDate));
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) => Refresh();
         timer.Start();
