@@ -117,7 +117,12 @@ public partial class App : Application
             _clipboardTimer = null;
         }
 
-        if (settings.ShowFloatingWidget) (_widget ??= new FloatingWidget(_vm)).Show();
+        if (settings.ShowFloatingWidget)
+        {
+            // The user can close the widget (Alt+F4 once it has focus); the next apply makes a new one.
+            if (_widget is null) (_widget = new FloatingWidget(_vm)).Closed += (_, _) => _widget = null;
+            _widget.Show();
+        }
         else
         {
             _widget?.Close();
