@@ -270,7 +270,7 @@ public sealed partial class AddDownloadViewModel : ObservableObject
                         ProtectedCookies = SecretProtector.Protect(_request.Cookies) };
                     http = await HttpProber.ProbeAsync(_manager.Http, item, ct);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     Log.Info("HTTP probe failed for dialog: " + ex.Message);
                 }
@@ -299,7 +299,7 @@ public sealed partial class AddDownloadViewModel : ObservableObject
                 if (probe.Options.Count > 0) { ShowVideo(probe); return; }
                 if (probe.HasDrm) throw new InvalidOperationException("This video is protected by DRM and cannot be downloaded.");
             }
-            catch (Exception ex) when (ex is not OperationCanceledException && http is not null)
+            catch (Exception ex) when (!ct.IsCancellationRequested && http is not null)
             {
                 Log.Info("Video probe failed, offering the page as a file: " + ex.Message);
             }
@@ -308,7 +308,7 @@ public sealed partial class AddDownloadViewModel : ObservableObject
             Mode = AddMode.Error;
             StatusText = Loc.T("Add.Status.Unreachable");
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
             // A failure that arrives after a newer probe took over must not replace that probe's

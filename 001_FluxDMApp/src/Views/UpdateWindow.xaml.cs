@@ -63,7 +63,7 @@ public partial class UpdateWindow : FluentWindow
             // Reached only when InstallAsync returns without throwing.
             Status.Text = Loc.T("Update.Installing");
         }
-        catch (OperationCanceledException) { /* dismissed: leave the window closing */ }
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested) { /* dismissed: leave the window closing */ }
         catch (Exception ex)
         {
             // Update and Skip re-enable so the user can retry; progress and status stay visible.
