@@ -81,8 +81,9 @@ public sealed class SessionChart : FrameworkElement
         // so axis text can never collide with the plot at any window size.
         double peak = samples.Count == 0 ? 0 : samples.Max() / div;
         // Four equal steps cover the peak. A peak of 37 gives a step of 10 and a top of 40; an
-        // empty or all-zero series gives a step of 1 and a top of 4.
-        double step = Math.Max(1, NiceStep(peak / 4.0));
+        // empty or all-zero series gives a step of 1 and a top of 4. A step is never below the
+        // labels' one decimal, 0.1.
+        double step = Math.Max(0.1, NiceStep(peak / 4.0));
         double top = step * 4;
         var rulers = Enumerable.Range(0, 5)
             .Select(i => Text((step * i).ToString(step < 1 ? "0.#" : "0",
