@@ -364,8 +364,10 @@ public sealed partial class SettingsViewModel : ObservableObject
         try
         {
             UpdateStatus = await YtDlp.UpdateAsync();
-            // If the version query returns null, the previous text is kept.
-            YtDlpVersion = await YtDlp.GetVersionAsync() ?? YtDlpVersion;
+            // If the version query returns null, the previous version is kept; the stash follows so a
+            // language switch shows the new one.
+            _ytDlpRaw = await YtDlp.GetVersionAsync() ?? _ytDlpRaw;
+            YtDlpVersion = _ytDlpRaw ?? YtDlpVersion;
         }
         catch (Exception ex) { UpdateStatus = Loc.F("Update.Failed", Loc.Error(ex.Message)); }
         finally { IsUpdating = false; }
