@@ -9,7 +9,7 @@ using Microsoft.Win32;
 namespace FluxDM.App.Services;
 
 /// <summary>
-/// DortaNo design-system wiring (CB-003). Loads the ui-tokens/copy JSON embedded
+/// DortaNo design-system wiring. Loads the ui-tokens/copy JSON embedded
 /// in the assembly, writes the Norneria* color and brush keys, and rewrites the
 /// WPF-UI accent ramp + the control surface keys the XAML does not thread through.
 /// Brushes handed out by Live() are mutated in place when the palette changes.

@@ -158,7 +158,7 @@ public static class NativeHostRegistrar
     };
 }
 
-/// <summary>Run-at-login toggle via HKCU Run key (spec 10.5). Also removes the
+/// <summary>Run-at-login toggle via HKCU Run key. Also removes the
 /// pre-rename "FluxDM" entry so no stale Run-key value survives the upgrade.</summary>
 public static class StartupRegistrar
 {

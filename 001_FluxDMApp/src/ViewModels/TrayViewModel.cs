@@ -5,7 +5,7 @@ using FluxDM.App.Services;
 
 namespace FluxDM.App.ViewModels;
 
-/// <summary>Spec 25 — tray flyout model. Reuses MainViewModel/DownloadItemViewModel
+/// <summary>The tray flyout model. Reuses MainViewModel/DownloadItemViewModel
 /// so stats, speeds, and row actions stay one source of truth.</summary>
 public sealed partial class TrayViewModel : ObservableObject
 {
