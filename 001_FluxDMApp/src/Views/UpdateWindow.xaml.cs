@@ -58,7 +58,6 @@ public partial class UpdateWindow : FluentWindow
             // Progress<double> reports on the UI context captured here, so the bar can be set
             // directly.
             var p = new Progress<double>(v => Progress.Value = v);
-            Status.Text = Loc.T("Update.Downloading");
             await _service.InstallAsync(_manifest, p, _cts.Token);
             // Reached only when InstallAsync returns without throwing.
             Status.Text = Loc.T("Update.Installing");
