@@ -109,11 +109,11 @@ public sealed class SpeedGraph : FrameworkElement
         var soft = new LinearGradientBrush(
             Color.FromArgb(90, c.R, c.G, c.B), Color.FromArgb(0, c.R, c.G, c.B), 90);
         soft.Freeze();
-        var pen2 = new Pen(Stroke, 1.6) { LineJoin = PenLineJoin.Round };
-        pen2.Freeze();
+        var stroke = new Pen(Stroke, 1.6) { LineJoin = PenLineJoin.Round };
+        stroke.Freeze();
         // The fill is drawn first so the line sits on top of it.
         dc.DrawGeometry(soft, null, fill);
-        dc.DrawGeometry(null, pen2, line);
+        dc.DrawGeometry(null, stroke, line);
     }
 }
 

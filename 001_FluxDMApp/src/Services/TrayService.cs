@@ -91,13 +91,13 @@ public sealed class TrayService : IDisposable
         // download.
         var state = _vm.FailedCount > 0 ? TrayState.Error
                   : _vm.ActiveCount > 0 ? TrayState.Downloading : TrayState.Idle;
-        var shown = (Brand.IsTaskbarDark(), state, TrayIconSize());
+        var shown = (Dark: Brand.IsTaskbarDark(), State: state, Px: TrayIconSize());
         // Compares theme, state and size together; when all three match, the resource is not
         // reloaded.
         if (_shown == shown) return;
         _shown = shown;
         var previous = _icon.Icon;
-        _icon.Icon = LoadTrayIcon(shown.Item1, state);
+        _icon.Icon = LoadTrayIcon(shown.Dark, state);
         // Dispose the previous icon once it has been replaced.
         if (!ReferenceEquals(previous, _icon.Icon)) previous?.Dispose();
     }
