@@ -187,7 +187,7 @@ public static class Brand
             resources[ui + "Color"] = theme;
         }
         // The transparent brand-lockup wordmark PNG: a distinct bitmap per theme.
-        resources["NorneriaLockupImage"] = new System.Windows.Media.Imaging.BitmapImage(
+        resources["NorneriaLockupImage"] = new BitmapImage(
             new Uri($"pack://application:,,,/Assets/Brand/dortano-lockup-{(dark ? "dark" : "light")}-1600.png"));
     }
 

@@ -26,7 +26,7 @@ public sealed class UiHost : IAppUi
 
     // One details window per item: double-clicking a row repeatedly must not
     // stack identical windows.
-    private readonly Dictionary<Guid, FluxDM.App.Views.DetailsWindow> _details = new();
+    private readonly Dictionary<Guid, DetailsWindow> _details = new();
 
     public UiHost(App app)
     {
@@ -48,12 +48,12 @@ public sealed class UiHost : IAppUi
     public void ShowMainWindow() => OnUi(_app.ShowMainWindow);
 
     public void ShowAddDialog(AddRequest request)
-        => OnUi(() => BringToFront(new FluxDM.App.Views.AddDownloadWindow(
-            new FluxDM.App.ViewModels.AddDownloadViewModel(_app.Manager, _app.Bridge, request))));
+        => OnUi(() => BringToFront(new AddDownloadWindow(
+            new AddDownloadViewModel(_app.Manager, _app.Bridge, request))));
     public void ShowAddDialogForUrl(string url) => ShowAddDialog(new AddRequest { Url = url });
     public void ShowVideoDialog(AddRequest context, CoreProbe probe, string optionId, string container)
-        => OnUi(() => BringToFront(new FluxDM.App.Views.AddDownloadWindow(
-            new FluxDM.App.ViewModels.AddDownloadViewModel(_app.Manager, _app.Bridge, context, probe, optionId, container))));
+        => OnUi(() => BringToFront(new AddDownloadWindow(
+            new AddDownloadViewModel(_app.Manager, _app.Bridge, context, probe, optionId, container))));
 
     /// <summary>Topmost flash focuses the window reliably (a plain Show+Activate
     /// leaves it behind other apps because Windows limits focus stealing).

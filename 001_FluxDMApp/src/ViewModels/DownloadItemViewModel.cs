@@ -228,7 +228,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
     [RelayCommand] private void Remove() => _manager.Remove(Id, false);
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task DeleteFile()
+    private async Task DeleteFile()
     {
         var box = new Dialog
         {
@@ -241,7 +241,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
         var r = await box.ShowDialogAsync();
         // Only the primary button deletes the file from disk; closing the dialog keeps it. Remove
         // at the top passes false and leaves the file.
-        if (r == Wpf.Ui.Controls.MessageBoxResult.Primary) _manager.Remove(Id, true);
+        if (r == MessageBoxResult.Primary) _manager.Remove(Id, true);
     }
 
     [RelayCommand]
@@ -302,7 +302,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async System.Threading.Tasks.Task ReplaceLink()
+    private async Task ReplaceLink()
     {
         var url = LinkInputWindow.Ask(Loc.T("Replace.Title"), Loc.F("Replace.Prompt", FileName));
         if (url is null) return;
@@ -331,7 +331,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
 
     private async Task AskStartOverAsync(string url)
     {
-        var box = new Wpf.Ui.Controls.MessageBox
+        var box = new Dialog
         {
             Title = Loc.T("Replace.Different.Title"),
             Content = Loc.F("Replace.Different.Body", FileName),
@@ -340,7 +340,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
             FlowDirection = Loc.Flow,
         };
         // Anything but the primary button leaves the download unchanged.
-        if (await box.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary) return;
+        if (await box.ShowDialogAsync() != MessageBoxResult.Primary) return;
         // A different file: start it over as a new download under the same name.
         UiHost.Current?.ShowAddDialog(new AddRequest { Url = url, FileName = FileName, Referrer = Item.Referrer, UserAgent = Item.UserAgent });
     }

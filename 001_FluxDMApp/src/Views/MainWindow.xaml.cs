@@ -43,7 +43,7 @@ public partial class MainWindow : FluentWindow
 
     /// <summary>Close-to-tray keeps the engine running; the first time it happens a toast
     /// says so (a tray app's window disappearing unannounced reads as a bug).</summary>
-    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    protected override void OnClosing(CancelEventArgs e)
     {
         // The close goes through only when tray mode is off or the app is exiting; otherwise it is
         // cancelled and the window hidden.
