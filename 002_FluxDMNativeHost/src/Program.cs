@@ -47,10 +47,10 @@ internal static class Program
                 if (raw is null) break; // the browser went away
 
                 var reply = await HandleAsync(raw);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(reply.ToJsonString());
+                var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
                 // The browser rejects replies above its limit, so send a short error instead.
                 if (bytes.Length > MaxReplyToBrowser)
-                    bytes = System.Text.Encoding.UTF8.GetBytes(new JsonObject
+                    bytes = Encoding.UTF8.GetBytes(new JsonObject
                     {
                         ["ok"] = false,
                         ["error"] = "Reply too large."
@@ -140,9 +140,8 @@ internal static class Program
 
         // Started the way the app itself starts at sign-in, so it comes up quietly rather
         // than opening a window for somebody who only went to a page.
-        var args = "--background";
         // The quotes keep a path with spaces as a single argument.
-        var cmdline = $"\"{exe}\" {args}";
+        var cmdline = $"\"{exe}\" --background";
 
         // Leave the job first: CREATE_BREAKAWAY_FROM_JOB | CREATE_NEW_PROCESS_GROUP | DETACHED_PROCESS.
         var si = new STARTUPINFO();
